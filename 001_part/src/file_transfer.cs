@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Threading;
-using Utilities;
+using static Tools.Utilities;
 using System.Security.Cryptography;
 using System.IO;
 

@@ -1,0 +1,7 @@
+#!/bin/bash
+# Builds the solution and runs every test under Mono (inside Xvfb, for the WinForms tests).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build HarborSupport.sln
+export MONO_EVENTLOG_TYPE="local:$PWD/tests/bin/eventlog"
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Tests.dll "$@"
