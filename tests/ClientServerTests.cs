@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using TcpComm;
@@ -46,6 +48,54 @@ namespace Tests
                 Assert.True(c.SendArray(new byte[] { 67, 68 }, "SYSTEM_AUTO_UTILITY_STREAM", ref err), err);
                 Loopback.Await(lb.Received, "|CD");
                 c.Close(true, true);
+            }
+        }
+            [Fact]
+        public void EncryptedSessionsWorkWithTheSameKeyAndRefuseAnother()
+        {
+            using (var lb = new Loopback(true, "secret").Started())
+            {
+                var got = new BlockingCollection<string>();
+                var c = lb.Connect("enc", got, "secret");
+                string err = "";
+                Assert.True(lb.Server.SendText("ciphered", "enc", ref err), err);
+                Loopback.Await(got, "ciphered");
+                Assert.True(c.SendText("back", "SYSTEM_AUTO_UTILITY_STREAM", ref err), err);
+                Loopback.Await(lb.Received, "|back");
+                lb.Connect("intruder", new BlockingCollection<string>(), "wrong", false);
+                Assert.DoesNotContain("intruder", lb.Server.GetConnectedSessionIDs());
+                c.Close(true, true);
+            }
+        }
+
+        [Fact]
+        public void KeepaliveHoldsAnIdleClientWhileSilentAndClosedOnesAreRemoved()
+        {
+            using (var lb = new Loopback().Started())
+            {
+                var removed = new BlockingCollection<string>();
+                Server.SessionAdded sa = s => { };
+                Server.SessionRemoved sr = s => removed.Add(s.SessionId);
+                lb.Server.ReceiveConnectionNotifications(ref sa, ref sr);
+                var idle = lb.Connect("idle", new BlockingCollection<string>());
+                var leaving = lb.Connect("leaving", new BlockingCollection<string>());
+
+                // A connection that logs in by hand and then never sends a keepalive.
+                var raw = new TcpClient();
+                raw.Connect(IPAddress.Loopback, lb.Port);
+                byte[] login = Tools.Utilities.CreateCmdPacket("<cmd>roll=cmd;Sesid=silent;Strid=S;tunnels=0</cmd>", false, null, "");
+                raw.GetStream().Write(login, 0, login.Length);
+                Loopback.Await(lb.Received, "silent connected.");
+
+                leaving.Close(true, false);
+                Loopback.Await(removed, "leaving");
+                Assert.Contains("leaving", lb.Server.GetDisConnectedSessionIDs());
+                Loopback.Await(removed, "silent", 20);
+                Thread.Sleep(10000);
+                Assert.Contains("idle", lb.Server.GetConnectedSessionIDs());
+                Assert.Equal(Server.Session.SessionState.Running, idle.State);
+                idle.Close(true, true);
+                raw.Close();
             }
         }
     }
