@@ -56,6 +56,15 @@ namespace Tests
             throw new TimeoutException("Never saw: " + text);
         }
 
+        // Joins the stream called name of clients a and b with createrelaypair (sent by a, whose callback records into aGot).
+        public static void Relay(Client a, string aId, Client b, string bId, string name, BlockingCollection<string> aGot)
+        {
+            string err = "";
+            if (!a.SendCmd("cmd=createrelaypair;sessionname=" + aId + ";remotesessionname=" + bId + ";taskid=" + name + ";streamname=" + name, ref err)) throw new Exception(err);
+            Await(aGot, "taskid=" + name + ";response=ok");
+            Until(() => a.dataStreamCollection.ContainsKey(name) && b.dataStreamCollection.ContainsKey(name));
+        }
+
         public static void Until(Func<bool> cond, int seconds = 10)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -316,6 +317,8 @@ namespace TcpComm
             connectorConnectionRelease = connRel;
             tunnelCreationRelease = tcr;
             consoleConnectionRelease = consRel;
+            collection.connectorConnectionRelease = connRel;
+            collection.tunnelCreationRelease = tcr;
         }
         
 
@@ -1051,6 +1054,10 @@ namespace TcpComm
                             ns.Close();
                             client.Close();
                         }
+                        else if (MaxSessionsReached(true) && !DoesThisSessionHaveAnAlwaysAllow(sessionId))
+                        {
+                            SendConnectingMessage("<cmd>error=The maximum number of connected sessions has been reached.</cmd>", ref ns, ref client, ref workBuffer);
+                        }
                         else
                         {
                             // The inbound session requests a license to run a connector (command session only)
@@ -1254,6 +1261,8 @@ namespace TcpComm
 
             private SessionAdded sessionAdded;
             private SessionRemoved sessionRemoved;
+            internal ConnectorConnectionRelease connectorConnectionRelease;
+            internal TunnelCreationRelease tunnelCreationRelease;
 
 
             public void SessionNotifications(ref SessionAdded sa, ref SessionRemoved sr)
@@ -1657,6 +1666,12 @@ namespace TcpComm
 
                 this.RemoveThisSession();
 
+                if (!this.SessionId.StartsWith("(Unlicensed)"))
+                    collection.connectorConnectionRelease?.Invoke(collection.GetConnectedSessionIds().Count(id => !id.StartsWith("(Unlicensed)")));
+
+                for (int held = this.usedTunnelLicenses; held > 0; --held)
+                    collection.tunnelCreationRelease?.Invoke(held - 1);
+
                 foreach (Utilities.TcpStream data in this.dataStreamCollection.Values)
                 {
                     data.Close(false, false);
@@ -1902,6 +1917,7 @@ namespace TcpComm
                         // Change has been detected, rebuild the list of sessions
                         if (dataStreamCollection.TryGetValue(streamName, out updater))
                         {
+                            lastUpdateTime = this.collection.GetLastUpdateTime();
                             connSessions = this.collection.GetConnectedSessions();
                             backupDisconnectIds = this.collection.GetDisConnectedSessionIds();
 
@@ -1942,7 +1958,6 @@ namespace TcpComm
 
                             output = "";
                             disconnectedOutput = "";
-                            lastUpdateTime = this.collection.GetLastUpdateTime();
                         }
                         else
                         {
@@ -2068,7 +2083,7 @@ namespace TcpComm
                                         {
                                             Utilities.TcpStream otherTarget = null;
 
-                                            if (otherSession.dataStreamCollection.TryRemove(theCommand.GetAttribute("", "remotesessionname"), out otherTarget))
+                                            if (otherSession.dataStreamCollection.TryRemove(theCommand.GetAttribute("", "streamname"), out otherTarget))
                                             {
                                                 otherSession.SendCmd("cmd=closedatastream;streamname=" + theCommand.GetAttribute("", "streamname"), ref errMsg);
                                                 otherTarget.Close(true, false);

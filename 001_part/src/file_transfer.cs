@@ -400,7 +400,7 @@ namespace TcpComm
             /// </summary>
             public long GetBytesTransfered()
             {
-                return bytesRead;
+                return written;
             }
             public long GetFileSize()
             {
