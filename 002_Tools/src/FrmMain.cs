@@ -171,7 +171,7 @@ namespace PriviTro {
 
         
         private string GetWanIP() {
-            string _wanip = ReadTextFromURL("https://wanip.example/getipaddress.aspx?key=ipcheck");
+            string _wanip = ReadTextFromURL(System.Configuration.ConfigurationManager.AppSettings["WanIpUrl"]);
             try {
                 _wanip = (_wanip != "") ? Regex.Split(_wanip, "<title>")[1] : "";
                 _wanip = Regex.Split(_wanip, "</title>")[0]; 
@@ -444,7 +444,7 @@ namespace PriviTro {
             username = usernumber.ToString();
             sessionId = "DALTEREL Support.Onsite Tech: " + username + " at " + wanip;
             client = new Client(TcpCommCallback, sessionId, "<tcpcomm-password>", false, 30);
-            while (!client.Connect(12113, IPAddress.Parse("203.0.113.10"), ref errMsg, 0)) {
+            while (!client.Connect(12113, IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["SupportServerAddress"]), ref errMsg, 0)) {
                 if (errMsg.Equals("Duplicate session.")) {
                     usernumber = rand.Next(1000000);
                     username = usernumber.ToString();
