@@ -30,17 +30,26 @@ namespace Tests
         public Server Server;
         public FrmMain Form;
         readonly List<KeyValuePair<FrmMain, Thread>> utilities = new List<KeyValuePair<FrmMain, Thread>>();
-        Process wanPage;
+        Process wanPage, engineer;
 
-        public UtilityHarness(bool supportServer = true, bool wanPage = true)
+        // With engineerConsole, the support-server stand-in (stubs/SupportServer) runs in place of Server: Type sends it a line.
+        public UtilityHarness(bool supportServer = true, bool wanPage = true, bool engineerConsole = false)
         {
             DateTime end = DateTime.Now.AddSeconds(60);
             string err = "";
             Server = new Server((t, b, n, id) => Loopback.Record(Received, t, b, n, id));
-            while (supportServer ? !Server.Start(12113, IPAddress.Loopback, ref err) : !PortFree(12113))
+            while (supportServer && !engineerConsole ? !Server.Start(12113, IPAddress.Loopback, ref err) : !PortFree(12113))
             {
                 if (DateTime.Now > end) throw new Exception("Port 12113 stays busy: " + err);
                 Thread.Sleep(500);
+            }
+            if (engineerConsole)
+            {
+                engineer = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs/SupportServer/bin/Debug/net48/SupportServer.exe") + "\"")
+                    { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+                engineer.OutputDataReceived += (o, e) => { if (e.Data != null) Received.Add(e.Data); };
+                engineer.BeginOutputReadLine();
+                Loopback.Await(Received, "Support server on 127.0.0.1:12113.", 30);
             }
             if (wanPage) StartWanPage();
             Form = Start();
@@ -80,6 +89,13 @@ namespace Tests
         {
             try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); return true; }
             catch (SocketException) { return false; }
+        }
+
+        // Types a command into the support-server stand-in and returns the first line after it that contains expect.
+        public string Type(string command, string expect)
+        {
+            engineer.StandardInput.WriteLine(command);
+            return Loopback.Await(Received, expect, 30);
         }
 
         // A private member of a utility (the first one by default).
@@ -142,6 +158,7 @@ namespace Tests
                 u.Value.Join(15000);
             }
             try { Server.Close(true); } catch (Exception) { }
+            if (engineer != null) { engineer.StandardInput.Close(); engineer.WaitForExit(5000); }
             if (wanPage != null) { try { wanPage.Kill(); } catch (Exception) { } wanPage.WaitForExit(5000); }
         }
     }
