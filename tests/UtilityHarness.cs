@@ -51,8 +51,16 @@ namespace Tests
                 engineer.BeginOutputReadLine();
                 Loopback.Await(Received, "Support server on 127.0.0.1:12113.", 30);
             }
-            if (wanPage) StartWanPage();
-            Form = Start();
+            try
+            {
+                if (wanPage) StartWanPage();
+                Form = Start();
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
         }
 
         // Starts a support utility; Dispose closes it.
@@ -81,8 +89,11 @@ namespace Tests
         void StartWanPage()
         {
             int port = new Uri(ConfigurationManager.AppSettings["WanIpUrl"]).Port;
+            Loopback.Until(() => PortFree(port), 30);
             wanPage = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs/wanip/wanip.py") + "\" " + port) { UseShellExecute = false });
-            Loopback.Until(() => !PortFree(port), 30);
+            // Probed by connecting: a probe that binds the port could take it from the page as it starts.
+            Loopback.Until(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return wanPage.HasExited; } }, 30);
+            Assert.False(wanPage.HasExited, "The WAN-IP page did not start.");
         }
 
         static bool PortFree(int port)
