@@ -324,7 +324,8 @@ namespace Tools
 
             private TcpClient client;
             private NetworkStream stream;
-            private string sessionId;
+            // The id the callback is given: the session's, or "<session id>\<stream id>" for a data stream.
+            private string callbackId;
             private bool isCmdStream;
             private EncryptionTools.AesEncryptor encryptor;
             private object writeLock = new object();
@@ -336,8 +337,8 @@ namespace Tools
                 client = _client;
                 stream = client.GetStream();
                 StreamId = streamId;
-                sessionId = _sessionId;
                 isCmdStream = _isCmdStream;
+                callbackId = isCmdStream ? _sessionId : _sessionId + "\\" + streamId;
                 encryptor = useEncryption ? NewEncryptor(psk) : null;
                 session = _session;
             }
@@ -358,7 +359,6 @@ namespace Tools
             {
                 byte[] payload;
                 string errMsg = "";
-                string id = isCmdStream ? sessionId : sessionId + "\\" + StreamId;
 
                 try
                 {
@@ -374,7 +374,7 @@ namespace Tools
 
                         try
                         {
-                            cb?.Invoke(isCmdStream ? "cmd" : "data", payload, payload.Length, id);
+                            cb?.Invoke(isCmdStream ? "cmd" : "data", payload, payload.Length, callbackId);
                         }
                         catch (Exception) { }
                     }
@@ -448,7 +448,7 @@ namespace Tools
                 {
                     try
                     {
-                        cb("Stream Closed.", null, 0, isCmdStream ? sessionId : sessionId + "\\" + StreamId);
+                        cb("Stream Closed.", null, 0, callbackId);
                     }
                     catch (Exception) { }
                 }
