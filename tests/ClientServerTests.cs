@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using TcpComm;
 using Xunit;
 
@@ -11,6 +13,17 @@ namespace Tests
 {
     public class ClientServerTests
     {
+        // Records the licences that the server gives back.
+        static ConcurrentQueue<string> Releases(Server server)
+        {
+            var released = new ConcurrentQueue<string>();
+            Server.ConnectorConnectionRelease connRel = n => released.Enqueue("connectors:" + n);
+            Server.TunnelCreationRelease tunRel = n => released.Enqueue("tunnels:" + n);
+            Server.ConsoleConnectionRelease consRel = n => { };
+            server.LicensingReleases(ref connRel, ref tunRel, ref consRel);
+            return released;
+        }
+
         [Fact]
         public void LoginIsAnnouncedAndADuplicateIdIsRefused()
         {
@@ -20,12 +33,17 @@ namespace Tests
                 Server.SessionAdded sa = s => added.Add(s.SessionId);
                 Server.SessionRemoved sr = s => { };
                 lb.Server.ReceiveConnectionNotifications(ref sa, ref sr);
+                var released = Releases(lb.Server);
                 var c = lb.Connect("one", new BlockingCollection<string>());
                 Loopback.Await(lb.Received, "one connected.");
                 Loopback.Await(added, "one");
                 Assert.Contains("one", lb.Server.GetConnectedSessionIDs());
-                lb.Connect("one", new BlockingCollection<string>(), "", false);
-                Assert.Equal("Duplicate session.", lb.LastError);
+                string err = "";
+                Assert.False(new Client((t, b, n, s) => { }, "one", "", false, 5).Connect(lb.Port, IPAddress.Loopback, ref err, 2));
+                Assert.Equal("Duplicate session.", err);
+                // The refused login gives back the connector and tunnel licences that it was granted.
+                Loopback.Until(() => released.Count == 3);
+                Assert.Equal(new[] { "connectors:1", "tunnels:1", "tunnels:0" }, released);
                 c.Close(true, true);
             }
         }
@@ -62,10 +80,44 @@ namespace Tests
                 Loopback.Await(got, "ciphered");
                 Assert.True(c.SendText("back", "SYSTEM_AUTO_UTILITY_STREAM", ref err), err);
                 Loopback.Await(lb.Received, "|back");
+                var released = Releases(lb.Server);
                 lb.Connect("intruder", new BlockingCollection<string>(), "wrong", false);
                 Assert.DoesNotContain("intruder", lb.Server.GetConnectedSessionIDs());
+                Loopback.Until(() => released.Contains("connectors:1"));
                 c.Close(true, true);
             }
+            // Without a key there is no key that a client could know.
+            using (var lb = new Loopback(true).Started())
+                lb.Connect("nokey", new BlockingCollection<string>(), "", false);
+            // A data stream whose encryption test goes unanswered is closed, and its creation says so.
+            using (var lb = new Loopback().Started())
+            {
+                string err = "", command = "";
+                Tools.Utilities.EncryptionTools.AesEncryptor none = null;
+                var raw = Login(lb.Port, "<cmd>roll=cmd;Sesid=raw;Strid=S;tunnels=0</cmd>");
+                Loopback.Await(lb.Received, "raw connected.");
+                Server.Session ses = null;
+                Assert.True(lb.Server.GetSession(ref ses, "raw"));
+                string streamErr = "";
+                var created = Task.Run(() => ses.CreateDataStream("s", ref streamErr));
+                while (!command.Contains("createstream"))
+                    Assert.True(Tools.Utilities.GetCmd(raw, ref command, 10, false, "", ref none, ref err), err);
+                var data = Login(lb.Port, "<cmd>roll=data;Sesid=raw;Strid=s;forceencryption=true</cmd>");
+                Assert.True(created.Wait(20000));
+                Assert.False(created.Result);
+                raw.Close();
+                data.Close();
+            }
+        }
+
+        // A connection that sends its login by hand.
+        static TcpClient Login(int port, string login)
+        {
+            var raw = new TcpClient();
+            raw.Connect(IPAddress.Loopback, port);
+            byte[] packet = Tools.Utilities.CreateCmdPacket(login, false, null, "");
+            raw.GetStream().Write(packet, 0, packet.Length);
+            return raw;
         }
 
         [Fact]
@@ -81,10 +133,7 @@ namespace Tests
                 var leaving = lb.Connect("leaving", new BlockingCollection<string>());
 
                 // A connection that logs in by hand and then never sends a keepalive.
-                var raw = new TcpClient();
-                raw.Connect(IPAddress.Loopback, lb.Port);
-                byte[] login = Tools.Utilities.CreateCmdPacket("<cmd>roll=cmd;Sesid=silent;Strid=S;tunnels=0</cmd>", false, null, "");
-                raw.GetStream().Write(login, 0, login.Length);
+                var raw = Login(lb.Port, "<cmd>roll=cmd;Sesid=silent;Strid=S;tunnels=0</cmd>");
                 Loopback.Await(lb.Received, "silent connected.");
 
                 leaving.Close(true, false);

@@ -140,6 +140,7 @@ namespace Tests
 
                     e.AwaitEnd();
                     Assert.True(e.Reader.Canceled() && e.Writer.Canceled());
+                    Assert.False(e.Reader.succeeded);
                     Assert.False(File.Exists(target));
                     Assert.True(e.Reader.GetBytesTransfered() < 1L << 30);
                 }

@@ -185,6 +185,8 @@ namespace Tests
                 Assert.Empty(lb.Server.GetDisConnectedSessionIDs());
                 ca.SendCmd("cmd=removedisconnectedclient;sessionname=la:::lb;taskid=3", ref err);
                 Assert.EndsWith("taskid=3;response=fail", Loopback.Await(a, "taskid=3"));
+                ca.SendCmd("cmd=removedisconnectedclient;sessionname=la;taskid=4", ref err);
+                Assert.EndsWith("taskid=4;response=fail", Loopback.Await(a, "taskid=4"));
 
                 Assert.True(Session(lb, "la").CreateDataStream("updates", ref err), err);
                 ca.SendCmd("cmd=startsessionlistupdates;streamname=updates", ref err);
@@ -261,12 +263,11 @@ namespace Tests
                 var got = new BlockingCollection<string>();
                 var c = lb.Connect("d1", got);
                 string err = "";
-                Assert.True(Session(lb, "d1").CreateDataStream("listing", ref err), err);
-                // The directory goes in taskid and the answer comes on the stream named by sessionname.
-                c.SendCmd("cmd=senddirectorycontents;sessionname=listing;taskid=" + dir, ref err);
-                Assert.Equal("data|d1\\listing|DIRECTORY_CONTENTS:://sub::FILES:://f.txt:5", Loopback.Await(got, "DIRECTORY_CONTENTS"));
-                c.SendCmd("cmd=senddirectorycontents;sessionname=listing;taskid=" + Path.Combine(dir, "none"), ref err);
-                Assert.Equal("data|d1\\listing|DIRECTORY_CONTENTS::::FILES::", Loopback.Await(got, "DIRECTORY_CONTENTS"));
+                // The answer comes to the session named by sessionname, on its automatic stream.
+                c.SendCmd("cmd=senddirectorycontents;sessionname=d1;taskid=1;directory=" + dir, ref err);
+                Assert.Equal("data|d1\\SYSTEM_AUTO_UTILITY_STREAM|DIRECTORY_CONTENTS:://sub::FILES:://f.txt:5", Loopback.Await(got, "DIRECTORY_CONTENTS"));
+                c.SendCmd("cmd=senddirectorycontents;sessionname=d1;taskid=2;directory=" + Path.Combine(dir, "none"), ref err);
+                Assert.Equal("data|d1\\SYSTEM_AUTO_UTILITY_STREAM|DIRECTORY_CONTENTS::::FILES::", Loopback.Await(got, "DIRECTORY_CONTENTS"));
             }
             Directory.Delete(dir, true);
         }

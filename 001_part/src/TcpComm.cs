@@ -352,7 +352,8 @@ namespace TcpComm
         {
             callback = _callback;            
             useEncryption = _useEncryption;
-            psk = preSharedEncryptionKey.Equals("") ? "DEFAULT_PRE_SHARED_KEY" : preSharedEncryptionKey;
+            // Without a pre-shared key no peer can know the key: encrypted logins are refused.
+            psk = preSharedEncryptionKey.Equals("") ? Convert.ToBase64String(Guid.NewGuid().ToByteArray()) : preSharedEncryptionKey;
             encryptor = new Utilities.EncryptionTools.AesEncryptor(psk, "SALT_PLACEHOLDER", "SHA1", 1, "IV_PLACEHOLDER16", 256);
         }
 
@@ -921,7 +922,7 @@ namespace TcpComm
 
             // Get the inbound IpAddress object        
             rawAddress = client.Client.RemoteEndPoint.ToString();
-            rawAddress = rawAddress.Contains(":") ? rawAddress.Split(':')[0] : rawAddress;
+            rawAddress = rawAddress.Contains(":") ? rawAddress.Substring(0, rawAddress.LastIndexOf(':')).Trim('[', ']') : rawAddress;
 
             IPAddress remoteIp;
 
@@ -1022,7 +1023,7 @@ namespace TcpComm
                 bool connectionLicenceGranted = false;
 
                 remoteIpAddress = client.Client.RemoteEndPoint.ToString();
-                remoteIpAddress = remoteIpAddress.Contains(":") ? remoteIpAddress.Split(':')[0] : remoteIpAddress;
+                remoteIpAddress = remoteIpAddress.Contains(":") ? remoteIpAddress.Substring(0, remoteIpAddress.LastIndexOf(':')).Trim('[', ']') : remoteIpAddress;
 
                 Utilities.GetCmd(client, ref command, 6, false, "", ref encryptor, ref errMsg);
 
@@ -1074,7 +1075,10 @@ namespace TcpComm
                             command = useEncryption ? "<cmd>dologin=true;encmode=psk</cmd>" : "<cmd>dologin=true</cmd>";
 
                             if (!SendConnectingMessage(command, ref ns, ref client, ref workBuffer, false, false, ""))
+                            {
+                                RefuseLogin(session, connectionLicenceGranted);
                                 return;
+                            }
 
 
                             if (this.useEncryption)
@@ -1085,6 +1089,7 @@ namespace TcpComm
                                     if (this.enableLogging)
                                         log.Error("We've lost connection to session: " + sessionId + " (" + remoteIpAddress + ") during connection.");
 
+                                    RefuseLogin(session, connectionLicenceGranted);
                                     return;
                                 }
 
@@ -1098,6 +1103,7 @@ namespace TcpComm
                                         log.Information("Connection from " + remoteIpAddress + " was rejected because it was attempting to connect with an incorrect psk.");
 
                                     SystemMessage(sessionId + " connection failed: encryption failure.");
+                                    RefuseLogin(session, connectionLicenceGranted);
                                     return;
                                 }
                             }
@@ -1140,6 +1146,7 @@ namespace TcpComm
                             else
                             {
                                 session.SendCmd("cmd=loginfailed:duplicate", ref errMsg);
+                                RefuseLogin(session, connectionLicenceGranted);
                             }
                         }
                     }
@@ -1229,10 +1236,25 @@ namespace TcpComm
             }
             catch (Exception e)
             {
+                ((TcpClient)o).Close();
+
                 if (this.enableLogging)
                     log.Error("DetermineConnectionRoll: New connection failure! :" + e.Message);
             }
 
+        }
+
+
+        // Closes a login that did not complete and gives back the licences that it was granted.
+        private void RefuseLogin(Session session, bool connectionLicenceGranted)
+        {
+            session.cmdStream.ForceClose();
+
+            if (connectionLicenceGranted)
+                connectorConnectionRelease?.Invoke(collection.GetConnectedSessionIds().Count(id => !id.StartsWith("(Unlicensed)")));
+
+            for (int held = session.GetUsedTunnelLicenseCount(); held > 0; --held)
+                tunnelCreationRelease?.Invoke(held - 1);
         }
 
 
@@ -1704,6 +1726,7 @@ namespace TcpComm
                 {                    
                     if (!SendCmd("cmd=closedatastream;streamname=" + streamName, ref errMsg))
                     {
+                        datastream.Close(false, true);
                         return false;
                     }
 
@@ -1850,7 +1873,7 @@ namespace TcpComm
                 XmlObject theCommand = Utilities.CmdToXmlObject(rawCommand);
 
                 string sesId = theCommand.GetAttribute("", "sessionname");
-                string remSesId = Regex.Split(sesId, ":::")[1];
+                string remSesId = sesId.Contains(":::") ? Regex.Split(sesId, ":::")[1] : "";
                 string cmdMsg = "";
 
                 Session ses = null;
@@ -2126,7 +2149,7 @@ namespace TcpComm
                             && !theCommand.GetAttribute("", "sessionname").Equals("")
                             && !theCommand.GetAttribute("", "taskid").Equals(""))
                         {
-                            new Thread(this.SendDirectoryContents).Start(theCommand.GetAttribute("", "sessionname") + "//" + theCommand.GetAttribute("", "taskid"));
+                            new Thread(this.SendDirectoryContents).Start(theCommand.GetAttribute("", "sessionname") + "//" + theCommand.GetAttribute("", "directory"));
                         }
                         // this was not one of the commands handled within this scope, send a message to the server object for production to
                         // the client and see what happens...
@@ -2149,6 +2172,11 @@ namespace TcpComm
                 string destSessionId = inputParams[0];
                 string theDirectory = inputParams[1];
                 string errMsg = "";
+                Session destination = null;
+
+                // The listing goes to the requesting session, on its automatic stream.
+                if (!this.collection.GetSession(destSessionId, ref destination))
+                    return;
 
                 StringBuilder s = new StringBuilder();
                 s.Append("DIRECTORY_CONTENTS::");
@@ -2163,7 +2191,7 @@ namespace TcpComm
                 catch (Exception)
                 {
                     s.Append("::FILES::");
-                    SendText(s.ToString(), destSessionId, ref errMsg);
+                    destination.SendText(s.ToString(), ref errMsg);
                     return;
                 }
 
@@ -2210,7 +2238,7 @@ namespace TcpComm
 
                 }
 
-                SendText(s.ToString(), destSessionId, ref errMsg);
+                destination.SendText(s.ToString(), ref errMsg);
             }
 
 
@@ -2551,9 +2579,15 @@ namespace TcpComm
                             return false;
                         }
 
-                        while (!checkStream.isRunning)
+                        while (!checkStream.isRunning && checkStream.State != Utilities.TcpStream.StreamState.Closed)
                         {
                             Thread.Sleep(1);
+                        }
+
+                        if (checkStream.State == Utilities.TcpStream.StreamState.Closed)
+                        {
+                            errMsg = "Datastream " + streamName + " was closed before it started.";
+                            return false;
                         }
                         return true;
                     }

@@ -163,11 +163,15 @@ namespace Tools
 
         private static EncryptionTools.AesEncryptor NewEncryptor(string psk)
         {
-            return new EncryptionTools.AesEncryptor(psk.Equals("") ? "DEFAULT_PRE_SHARED_KEY" : psk, "SALT_PLACEHOLDER", "SHA1", 1, "IV_PLACEHOLDER16", 256);
+            // Without a pre-shared key no peer can know the key: an encrypted login fails.
+            return new EncryptionTools.AesEncryptor(psk.Equals("") ? Convert.ToBase64String(Guid.NewGuid().ToByteArray()) : psk, "SALT_PLACEHOLDER", "SHA1", 1, "IV_PLACEHOLDER16", 256);
         }
 
 
         // Every packet is a 4 byte length followed by the (encrypted, if an encryptor is given) data.
+        // A packet longer than MaxPacketLength is neither sent nor read: a peer's length is not trusted beyond it.
+        private const int MaxPacketLength = 16 * 1024 * 1024;
+
         private static byte[] Frame(byte[] buffer, int offset, int count, EncryptionTools.AesEncryptor encryptor)
         {
             byte[] data = new byte[count];
@@ -193,7 +197,7 @@ namespace Tools
 
             int length = BitConverter.ToInt32(header, 0);
 
-            if (length < 0)
+            if (length < 0 || length > MaxPacketLength)
                 return false;
 
             payload = new byte[length];
@@ -400,6 +404,12 @@ namespace Tools
                 try
                 {
                     byte[] packet = Frame(buffer, offset, count, encryptor);
+
+                    if (packet.Length - 4 > MaxPacketLength)
+                    {
+                        errMsg = "A packet can hold at most " + MaxPacketLength + " bytes.";
+                        return false;
+                    }
 
                     lock (writeLock)
                         stream.Write(packet, 0, packet.Length);

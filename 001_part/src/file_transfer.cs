@@ -91,7 +91,7 @@ namespace TcpComm
                     }
                     if (buffer[0] == 2)
                     {
-                        succeeded = true;
+                        succeeded = !cancel;
                         complete = true;
                     }
                 }
@@ -166,7 +166,7 @@ namespace TcpComm
             {
                 float numer = bytesRead;
                 float denom = (float)info.Length;
-                float percent = numer / denom;
+                float percent = denom == 0 ? 1 : numer / denom;
                 percent *= 100;
                 if (percent == 100 && bytesRead < info.Length)
                 {
@@ -257,6 +257,10 @@ namespace TcpComm
                         try
                         {
                             read = sourceFile.Read(buffer, 0, buffer.Length);
+                            if (read == 0)
+                            {
+                                throw new Exception(sourceFilePath + " ended before " + info.Length + " bytes were read.");
+                            }
                             //read = bytes in last read
                             //bytesRead = total bytes read
                             if (cancel)
@@ -345,7 +349,7 @@ namespace TcpComm
             {
                 float numer = written;
                 float denom = (float)length;
-                float percent = numer / (float)length;
+                float percent = length == 0 ? 1 : numer / (float)length;
                 percent *= 100;
                 if (percent == 100 && written < length)
                 {
@@ -358,7 +362,7 @@ namespace TcpComm
                 try
                 {
                     string dir = Path.GetDirectoryName(targetFilePath);
-                    if (!Directory.Exists(dir))
+                    if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     {
                         Directory.CreateDirectory(dir);
                     }
