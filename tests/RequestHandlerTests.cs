@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
 using Tools;
 using Xunit;
 
@@ -31,8 +34,21 @@ namespace Tests
             Assert.Equal("answer/True", replies.Take());
             Assert.False(asker.UpdateConversation(done, done.Length, out err));
 
+            // Two replies in quick succession each reach the callback once, in order.
+            query = asker.CreateConversation("again", "Chat Text", (reply, complete) => replies.Add(reply + "/" + complete));
+            Assert.True(RequestHandler.IsRequest(query, query.Length, out req));
+            comment = answerer.CreateReply(req, "first");
+            done = answerer.CreateReply(req, "second", true);
+            // Callbacks started here wait for the exclusive scheduler: both replies are in before either runs.
+            Task.Factory.StartNew(() => { asker.UpdateConversation(comment, out err); asker.UpdateConversation(done, out err); },
+                CancellationToken.None, TaskCreationOptions.None, new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler).Wait();
+            Assert.Equal("first/False", replies.Take());
+            Assert.Equal("second/True", replies.Take());
+
             Assert.False(RequestHandler.IsRequest(new byte[] { 1, 2, 3 }, 3, out req));
             Assert.False(RequestHandler.IsRequest(RequestHandler.Serialize("text"), out req));
+            // Only the types that requests carry are deserialized.
+            Assert.False(RequestHandler.IsRequest(RequestHandler.Serialize(new RequestHandler.Request(new Version(1, 0), "ver:")), out req));
         }
     }
 }

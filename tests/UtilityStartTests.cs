@@ -41,6 +41,7 @@ namespace Tests
             {
                 Assert.StartsWith("Couldn't connect to the support server: ", h.CloseMessageBox("Connection Failure"));
                 Assert.Equal("Unspecified", h.Text("tbFieldTech"));
+                Assert.True(h.Ui(() => h.Field<ToolStripItem>("tsbOk").Enabled));
             }
         }
     }

@@ -144,7 +144,7 @@ namespace PriviTro {
                 if (ptun != null)
                     t.SetState(ptun.IsRunning(), true, ptun.IsListening());
                 cfg.sTunnels.Add(t.name, t.GetIniEntry() +
-                    "<state>" + ptun.IsRunning().ToString() + ";" + true.ToString() + ";" + ptun.IsListening().ToString() + "</state>");
+                    "<state>" + (ptun != null && ptun.IsRunning()).ToString() + ";" + true.ToString() + ";" + (ptun != null && ptun.IsListening()).ToString() + "</state>");
             }
             return cfg;
         }
@@ -176,6 +176,7 @@ namespace PriviTro {
                 _wanip = (_wanip != "") ? Regex.Split(_wanip, "<title>")[1] : "";
                 _wanip = Regex.Split(_wanip, "</title>")[0]; 
             } catch(Exception ex) {
+                _wanip = "";
             }
             return _wanip;
         }
@@ -454,6 +455,7 @@ namespace PriviTro {
                 }
                 else {
                     MessageBox.Show("Couldn't connect to the support server: " + errMsg, "Connection Failure", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    tsbOk.Enabled = true;
                     return;
                 }
             }

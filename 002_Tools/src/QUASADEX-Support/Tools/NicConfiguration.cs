@@ -72,9 +72,9 @@ namespace Tools
       // we make our call synchronously.
       Task.Run(() =>
       {
-        WMIHelper wmiNetworkAdapter = new WMIHelper("root\\CimV2");
         try
         {
+          WMIHelper wmiNetworkAdapter = new WMIHelper("root\\CimV2");
           NetworkAdapterConfiguration adapter =
               wmiNetworkAdapter
               .Query<NetworkAdapterConfiguration>()
@@ -106,6 +106,7 @@ namespace Tools
       });
 
       alertMe.WaitOne();
+      alertMe.Dispose();
       return success == 0 || success == 1;
     }
 
@@ -125,12 +126,12 @@ namespace Tools
       // we make our call synchronously.
       Task.Run(() =>
       {
-        Dictionary<string, string> currentIps = GetIpAddressesOnAdapterByDescription(adapterDescription);
-
-        WMIHelper wmiNetworkAdapter = new WMIHelper("root\\CimV2");
-
         try
         {
+          Dictionary<string, string> currentIps = GetIpAddressesOnAdapterByDescription(adapterDescription);
+
+          WMIHelper wmiNetworkAdapter = new WMIHelper("root\\CimV2");
+
           // get all of them
           NetworkAdapterConfiguration adapter =
               wmiNetworkAdapter
@@ -177,6 +178,7 @@ namespace Tools
       });
 
       alertMe.WaitOne();
+      alertMe.Dispose();
       return success == 0 || success == 1;
     }
 

@@ -86,8 +86,8 @@ namespace Tools
     }
 
     /// <summary>
-    /// Update a stored conversation from incoming bytes. Returns false if the bytes hold a request
-    /// whose conversation is unknown or an error occurred.
+    /// Update a stored conversation from incoming bytes. Returns false if the bytes hold no request,
+    /// a request whose conversation is unknown, or an error occurred.
     /// </summary>
     /// <param name="buffer"></param>
     /// <param name="numBytes"></param>
@@ -125,7 +125,8 @@ namespace Tools
         errMsg = error.Message;
         return false;
       }
-      return true;
+      errMsg = "The bytes hold no request.";
+      return false;
     }
 
     /// <summary>
@@ -166,7 +167,8 @@ namespace Tools
         errMsg = error.Message;
         return false;
       }
-      return true;
+      errMsg = "The bytes hold no request.";
+      return false;
     }
 
     #region serialization
@@ -200,7 +202,7 @@ namespace Tools
         // This will return a cast exception if not deserialized into the correct type. Regular deserializing.
         try
         {
-          deserialized = new BinaryFormatter().Deserialize(new MemoryStream(serializedObject));
+          deserialized = new BinaryFormatter { Binder = new TypeConvertor(Assembly.GetCallingAssembly()) }.Deserialize(new MemoryStream(serializedObject));
         }
         catch (Exception error)
         {
@@ -214,7 +216,7 @@ namespace Tools
           {
             string err = "DeserializationException: AbstractTcpLib could not deserialize this data." +
                 "The error message returned is: " + inner.Message + ", " + error.Message;
-            deserialized = err;
+            throw new SerializationException(err, inner);
           }
         }
       }
@@ -231,7 +233,7 @@ namespace Tools
         {
           string err = "DeserializationException: AbstractTcpLib could not deserialize this data." +
               "The error message returned is: " + error.Message;
-          deserialized = err;
+          throw new SerializationException(err, error);
         }
       }
       return deserialized;
@@ -268,6 +270,7 @@ namespace Tools
       public override Type BindToType(string assemblyName, string typeName)
       {
         string typeToDeserialize = string.Empty;
+        string requestedType = string.Format("{0}, {1}", typeName, assemblyName);
         Type ret = null;
 
         assemblyName = targetAssembly.FullName;
@@ -346,7 +349,20 @@ namespace Tools
           }
         }
         #endregion
+        // A type that no rule above finds is the one named, as the formatter would load it; only the types that requests carry pass.
+        if (ret == null) { ret = Type.GetType(requestedType, false); }
+        if (ret == null || !Allowed(ret)) { throw new SerializationException("A request may not hold the type " + requestedType + "."); }
         return ret;
+      }
+
+      // The program's own types, strings, numbers, Guids, enums, drawing and forms values, and generic collections and arrays of them.
+      private bool Allowed(Type type)
+      {
+        if (type.IsArray) { return Allowed(type.GetElementType()); }
+        if (type.IsGenericType) { return type.Assembly == typeof(List<>).Assembly && type.Namespace == "System.Collections.Generic" && type.GetGenericArguments().All(Allowed); }
+        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Guid) || type == typeof(DateTime) || type == typeof(decimal)
+          || type.Assembly == targetAssembly || type.Assembly == typeof(RequestHandler).Assembly
+          || type.IsValueType && (type.Assembly == typeof(System.Drawing.Size).Assembly || type.Assembly == typeof(Form).Assembly);
       }
     }
     /// <summary>
@@ -380,9 +396,9 @@ namespace Tools
 
       public void Update(Request r)
       {
-        reply = r.reply;
+        object thisReply = reply = r.reply;
         bool isComplete = r.GetState() == Request.State.Complete ? true : false;
-        if (conversationCallback != null) tsk(() => ((Action<object, bool>)conversationCallback)(reply, isComplete));
+        if (conversationCallback != null) tsk(() => ((Action<object, bool>)conversationCallback)(thisReply, isComplete));
       }
     }
 
