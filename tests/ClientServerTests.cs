@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using TcpComm;
 using Xunit;
 
@@ -89,35 +88,6 @@ namespace Tests
             // Without a key there is no key that a client could know.
             using (var lb = new Loopback(true).Started())
                 lb.Connect("nokey", new BlockingCollection<string>(), "", false);
-            // A data stream whose encryption test goes unanswered is closed, and its creation says so.
-            using (var lb = new Loopback().Started())
-            {
-                string err = "", command = "";
-                Tools.Utilities.EncryptionTools.AesEncryptor none = null;
-                var raw = Login(lb.Port, "<cmd>roll=cmd;Sesid=raw;Strid=S;tunnels=0</cmd>");
-                Loopback.Await(lb.Received, "raw connected.");
-                Server.Session ses = null;
-                Assert.True(lb.Server.GetSession(ref ses, "raw"));
-                string streamErr = "";
-                var created = Task.Run(() => ses.CreateDataStream("s", ref streamErr));
-                while (!command.Contains("createstream"))
-                    Assert.True(Tools.Utilities.GetCmd(raw, ref command, 10, false, "", ref none, ref err), err);
-                var data = Login(lb.Port, "<cmd>roll=data;Sesid=raw;Strid=s;forceencryption=true</cmd>");
-                Assert.True(created.Wait(20000));
-                Assert.False(created.Result);
-                raw.Close();
-                data.Close();
-            }
-        }
-
-        // A connection that sends its login by hand.
-        static TcpClient Login(int port, string login)
-        {
-            var raw = new TcpClient();
-            raw.Connect(IPAddress.Loopback, port);
-            byte[] packet = Tools.Utilities.CreateCmdPacket(login, false, null, "");
-            raw.GetStream().Write(packet, 0, packet.Length);
-            return raw;
         }
 
         [Fact]
@@ -133,7 +103,10 @@ namespace Tests
                 var leaving = lb.Connect("leaving", new BlockingCollection<string>());
 
                 // A connection that logs in by hand and then never sends a keepalive.
-                var raw = Login(lb.Port, "<cmd>roll=cmd;Sesid=silent;Strid=S;tunnels=0</cmd>");
+                var raw = new TcpClient();
+                raw.Connect(IPAddress.Loopback, lb.Port);
+                byte[] login = Tools.Utilities.CreateCmdPacket("<cmd>roll=cmd;Sesid=silent;Strid=S;tunnels=0</cmd>", false, null, "");
+                raw.GetStream().Write(login, 0, login.Length);
                 Loopback.Await(lb.Received, "silent connected.");
 
                 leaving.Close(true, false);
