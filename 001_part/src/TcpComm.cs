@@ -352,9 +352,8 @@ namespace TcpComm
         {
             callback = _callback;            
             useEncryption = _useEncryption;
-            // Without a pre-shared key no peer can know the key: encrypted logins are refused.
-            psk = preSharedEncryptionKey.Equals("") ? Convert.ToBase64String(Guid.NewGuid().ToByteArray()) : preSharedEncryptionKey;
-            encryptor = new Utilities.EncryptionTools.AesEncryptor(psk, "SALT_PLACEHOLDER", "SHA1", 1, "IV_PLACEHOLDER16", 256);
+            psk = preSharedEncryptionKey;
+            encryptor = Utilities.NewEncryptor(psk);
         }
 
 
@@ -1076,7 +1075,7 @@ namespace TcpComm
 
                             if (!SendConnectingMessage(command, ref ns, ref client, ref workBuffer, false, false, ""))
                             {
-                                RefuseLogin(session, connectionLicenceGranted);
+                                RefuseLogin(session);
                                 return;
                             }
 
@@ -1089,7 +1088,7 @@ namespace TcpComm
                                     if (this.enableLogging)
                                         log.Error("We've lost connection to session: " + sessionId + " (" + remoteIpAddress + ") during connection.");
 
-                                    RefuseLogin(session, connectionLicenceGranted);
+                                    RefuseLogin(session);
                                     return;
                                 }
 
@@ -1103,7 +1102,7 @@ namespace TcpComm
                                         log.Information("Connection from " + remoteIpAddress + " was rejected because it was attempting to connect with an incorrect psk.");
 
                                     SystemMessage(sessionId + " connection failed: encryption failure.");
-                                    RefuseLogin(session, connectionLicenceGranted);
+                                    RefuseLogin(session);
                                     return;
                                 }
                             }
@@ -1146,7 +1145,7 @@ namespace TcpComm
                             else
                             {
                                 session.SendCmd("cmd=loginfailed:duplicate", ref errMsg);
-                                RefuseLogin(session, connectionLicenceGranted);
+                                RefuseLogin(session);
                             }
                         }
                     }
@@ -1246,15 +1245,10 @@ namespace TcpComm
 
 
         // Closes a login that did not complete and gives back the licences that it was granted.
-        private void RefuseLogin(Session session, bool connectionLicenceGranted)
+        private void RefuseLogin(Session session)
         {
             session.cmdStream.ForceClose();
-
-            if (connectionLicenceGranted)
-                connectorConnectionRelease?.Invoke(collection.GetConnectedSessionIds().Count(id => !id.StartsWith("(Unlicensed)")));
-
-            for (int held = session.GetUsedTunnelLicenseCount(); held > 0; --held)
-                tunnelCreationRelease?.Invoke(held - 1);
+            session.ReleaseLicenses();
         }
 
 
@@ -1687,12 +1681,7 @@ namespace TcpComm
                 }
 
                 this.RemoveThisSession();
-
-                if (!this.SessionId.StartsWith("(Unlicensed)"))
-                    collection.connectorConnectionRelease?.Invoke(collection.GetConnectedSessionIds().Count(id => !id.StartsWith("(Unlicensed)")));
-
-                for (int held = this.usedTunnelLicenses; held > 0; --held)
-                    collection.tunnelCreationRelease?.Invoke(held - 1);
+                this.ReleaseLicenses();
 
                 foreach (Utilities.TcpStream data in this.dataStreamCollection.Values)
                 {
@@ -1708,6 +1697,20 @@ namespace TcpComm
                     Thread.Sleep(1);
 
                 this.State = Session.SessionState.Closed;
+            }
+
+
+            /// <summary>
+            /// Tells the client application that this session's connector licence (if it had one)
+            /// and its tunnel licences are free again.
+            /// </summary>
+            internal void ReleaseLicenses()
+            {
+                if (!this.SessionId.StartsWith("(Unlicensed)"))
+                    collection.connectorConnectionRelease?.Invoke(collection.GetConnectedSessionIds().Count(id => !id.StartsWith("(Unlicensed)")));
+
+                for (int held = this.usedTunnelLicenses; held > 0; --held)
+                    collection.tunnelCreationRelease?.Invoke(held - 1);
             }
 
 

@@ -161,7 +161,7 @@ namespace Tools
         }
 
 
-        private static EncryptionTools.AesEncryptor NewEncryptor(string psk)
+        internal static EncryptionTools.AesEncryptor NewEncryptor(string psk)
         {
             // Without a pre-shared key no peer can know the key: an encrypted login fails.
             return new EncryptionTools.AesEncryptor(psk.Equals("") ? Convert.ToBase64String(Guid.NewGuid().ToByteArray()) : psk, "SALT_PLACEHOLDER", "SHA1", 1, "IV_PLACEHOLDER16", 256);
