@@ -920,8 +920,7 @@ namespace TcpComm
             string rawAddress = "";
 
             // Get the inbound IpAddress object        
-            rawAddress = client.Client.RemoteEndPoint.ToString();
-            rawAddress = rawAddress.Contains(":") ? rawAddress.Substring(0, rawAddress.LastIndexOf(':')).Trim('[', ']') : rawAddress;
+            rawAddress = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
 
             IPAddress remoteIp;
 
@@ -1021,8 +1020,7 @@ namespace TcpComm
                 string tunnels = "";
                 bool connectionLicenceGranted = false;
 
-                remoteIpAddress = client.Client.RemoteEndPoint.ToString();
-                remoteIpAddress = remoteIpAddress.Contains(":") ? remoteIpAddress.Substring(0, remoteIpAddress.LastIndexOf(':')).Trim('[', ']') : remoteIpAddress;
+                remoteIpAddress = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
 
                 Utilities.GetCmd(client, ref command, 6, false, "", ref encryptor, ref errMsg);
 
