@@ -106,8 +106,8 @@ namespace Tests
                 Assert.True(h.Ui(() => h.Form.Visible));
                 h.Ui(() => click("disconnectToolStripMenuItem"));
                 Loopback.Await(h.Received, "Session removed: " + Id, 15);
-                // Connect disables tsbOk when the utility starts: its handler is called as the button would.
-                h.Ui(() => typeof(FrmMain).GetMethod("tsbOk_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(h.Form, new object[] { null, EventArgs.Empty }));
+                Assert.True(h.Ui(() => h.Field<ToolStripItem>("tsbOk").Enabled));
+                h.Ui(() => click("tsbOk"));
                 Loopback.Await(h.Received, Id + " connected.", 15);
                 h.Ui(() => click("exitToolStripMenuItem"));
                 Assert.True(h.Exited(10));

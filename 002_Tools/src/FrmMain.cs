@@ -487,6 +487,7 @@ namespace PriviTro {
 
         private void disconnectToolStripMenuItem_Click(object sender, EventArgs e) {
             client?.Close(false, true);
+            tsbOk.Enabled = true;
         }
 
         /*********************************************************************************************/
