@@ -5,9 +5,9 @@
 # support server (stubs/SupportServer) in the foreground: type its commands there.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 002_Tools/PriviTro.csproj -v q -nologo
+dotnet build PriviTro/PriviTro.csproj -v q -nologo
 dotnet build stubs/SupportServer/SupportServer.csproj -v q -nologo
-bin=002_Tools/bin/Debug/net48
+bin=PriviTro/bin/Debug/net48
 wanport=12180
 sed -i -e 's#"SupportServerAddress" value="[^"]*"#"SupportServerAddress" value="127.0.0.1"#' \
   -e "s#\"WanIpUrl\" value=\"[^\"]*\"#\"WanIpUrl\" value=\"http://127.0.0.1:$wanport/getipaddress.aspx?key=ipcheck\"#" \

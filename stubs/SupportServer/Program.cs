@@ -1,4 +1,4 @@
-// Stand-in for the support engineer's server/console, the other end of the support utility (002_Tools).
+// Stand-in for the support engineer's server/console, the other end of the support utility (PriviTro).
 // A TcpComm server (default 127.0.0.1:12113) that prints connections and what arrives, sends the engineer's
 // requests typed on stdin to the connected support utility as RequestHandler conversations over a data stream
 // named "engineer", prints each reply and answers the utility's chat with ok.
