@@ -165,7 +165,7 @@ namespace TcpComm
             public ushort GetPercentComplete()
             {
                 float numer = bytesRead;
-                float denom = (float)info.Length;
+                float denom = info.Length;
                 float percent = denom == 0 ? 1 : numer / denom;
                 percent *= 100;
                 if (percent == 100 && bytesRead < info.Length)
@@ -238,7 +238,6 @@ namespace TcpComm
             private void ReadLoop()
             {
                 byte[] buffer = new byte[65535];
-                DateTime thirty_seconds_timeout = DateTime.Now;
                 running = true;
                 if (info.Length == 0)
                 {
@@ -348,8 +347,8 @@ namespace TcpComm
             public ushort GetPercentComplete()
             {
                 float numer = written;
-                float denom = (float)length;
-                float percent = length == 0 ? 1 : numer / (float)length;
+                float denom = length;
+                float percent = length == 0 ? 1 : numer / denom;
                 percent *= 100;
                 if (percent == 100 && written < length)
                 {

@@ -713,8 +713,6 @@ namespace TcpComm
         {
             int maxSes = 0;
 
-            bool retval = true;
-            
             lock(maxClientsLock)
                 maxSes = maxClients;
 
@@ -730,7 +728,6 @@ namespace TcpComm
             if (excludeAlwaysAllowedSessions)
             {
                 // raise the limit for any ids that are in the special collection.
-                List<string> toRemove = new List<string>();
                 foreach (string sId in ids)
                 {
                     foreach(string spId in specialSessionDirections.Keys)
@@ -744,9 +741,7 @@ namespace TcpComm
                 }
             }
 
-            retval = ids.Count < maxSes ? false : true;
-
-            return retval;
+            return ids.Count >= maxSes;
         }
 
 
@@ -1479,7 +1474,7 @@ namespace TcpComm
             private class SessionTask
             {
                 public DateTime timeout;
-                public Session cmdStream;
+                public Session session;
                 private Thread task;
                 private string errMsg;
 
@@ -1491,9 +1486,9 @@ namespace TcpComm
                 public string fromSession = "";
 
 
-                public bool DoTask(Session _cmdStream, DateTime _timeout, ref string _errMsg)
+                public bool DoTask(Session _session, DateTime _timeout, ref string _errMsg)
                 {
-                    this.cmdStream = _cmdStream;
+                    this.session = _session;
                     this.timeout = _timeout;
                     task = new Thread(this.bgLoop);
                     task.Start();
@@ -1508,7 +1503,7 @@ namespace TcpComm
 
                 private void bgLoop()
                 {
-                    if (!cmdStream.SendCmd(this.startupParams + ";taskid=" + taskId, ref this.errMsg))
+                    if (!session.SendCmd(this.startupParams + ";taskid=" + taskId, ref this.errMsg))
                     {
                         this.resultFlag = false;
                         this.complete = true;
@@ -1579,8 +1574,7 @@ namespace TcpComm
             /// <returns>The number of tunnel licenses currently used by the cmdStream.</returns>
             public int GetUsedTunnelLicenseCount()
             {
-                int retval = this.usedTunnelLicenses;
-                return retval;
+                return this.usedTunnelLicenses;
             }
 
 
@@ -1767,8 +1761,6 @@ namespace TcpComm
 
             private void ConnectionMonitor()
             {
-                Utilities.EventLogger log = new Utilities.EventLogger("TcpComm Library");
-
                 this.kaReceiveTimeout = DateTime.Now.AddSeconds(2); // start the keep alive timer
                 this.continueMonitoring = true;
                 this.monitorRunning = true;
@@ -2275,9 +2267,8 @@ namespace TcpComm
             {
                 string rawCommand = (string)o;
                 XmlObject theCommand = Utilities.CmdToXmlObject(rawCommand);
-                Utilities.EventLogger log = new Utilities.EventLogger("TcpComm Communications Library");
 
-                string returnSuccess = "";
+                string step = "";
                 string returnErr = "";
                 string tempError = "";
 
@@ -2344,7 +2335,7 @@ namespace TcpComm
                             return;
                         }
                         
-                        returnSuccess = "Pairing the datastreams";
+                        step = "Pairing the datastreams";
 
                         if (!one.dataStream.CreateRelayPair(ref two.dataStream, ref returnErr))
                         {
@@ -2352,7 +2343,7 @@ namespace TcpComm
                             return;
                         }
                         
-                        returnSuccess = "Sending the success message";
+                        step = "Sending the success message";
                         
                         SendCmd("cmd=taskresponse;taskid=" + theCommand.GetAttribute("", "taskid") + ";response=ok", ref returnErr);
                     }
@@ -2362,7 +2353,7 @@ namespace TcpComm
                         {
 
                             tempError = 
-                                "Error thrown while creating relay pair at step: " + returnSuccess + " for: " + theCommand.GetAttribute("", "sessionname") + ": " + err.Message;
+                                "Error thrown while creating relay pair at step: " + step + " for: " + theCommand.GetAttribute("", "sessionname") + ": " + err.Message;
 
                             SendCmd("cmd=taskresponse;taskid=" + theCommand.GetAttribute("", "taskid") + ";response=" + tempError, ref returnErr);
                         }
