@@ -38,7 +38,7 @@ namespace Tests
                 h.Type("Support Engineer Name Alice", "reply to Support Engineer Name: ok");
                 Loopback.Until(() => h.Ui(() => h.Field<ToolStripItem>("tslStatus").Text) == "Alice has connected.");
                 Assert.Equal("Alice", h.Text("tbSupportEngineerName"));
-                Assert.Equal("Alice connected.", h.Ui(() => h.Field<frmNotification>("fm").Message));
+                Assert.Equal("Alice connected.", h.Ui(() => h.Field<frmNotification>("notification").Message));
 
                 h.Type("Chat Text hello there", "reply to Chat Text: ok");
                 Assert.EndsWith("Alice: hello there", h.Text("tbReceiveText"));
@@ -84,9 +84,9 @@ namespace Tests
             {
                 h.Type("Support Engineer Name Bob", "reply to Support Engineer Name: ok");
                 h.Type("beginremotecontrol", "Sent beginremotecontrol");
-                Loopback.Until(() => h.Ui(() => h.Field<LoginNotifyer>("ln")?.EngineerName) == "Bob");
+                Loopback.Until(() => h.Ui(() => h.Field<LoginNotifyer>("loginNotifyer")?.EngineerName) == "Bob");
                 h.Type("shutdown", "reply to shutdown: ok");
-                Assert.Equal("Bob has logged off, support session shutting down.", h.Ui(() => h.Field<LoginNotifyer>("ln").Message));
+                Assert.Equal("Bob has logged off, support session shutting down.", h.Ui(() => h.Field<LoginNotifyer>("loginNotifyer").Message));
                 Assert.NotNull(UtilityHarness.ScService("quasadex-support"));
                 Loopback.Await(h.Received, "Session removed: " + Id, 15);
                 Assert.True(h.Exited(10));

@@ -16,7 +16,7 @@ namespace Tests
                 Loopback.Await(h.Received, "DALTEREL Support.Onsite Tech: 100 at 127.0.0.1 connected.", 30);
                 Loopback.Until(() => h.Text("tbFieldTech") == "100");
                 Assert.Contains("state=RUNNING", UtilityHarness.ScService("quasadex-support"));
-                Assert.NotNull(h.Field<Form>("fm"));
+                Assert.NotNull(h.Field<Form>("notification"));
                 Assert.True(h.Ui(() => h.Field<NotifyIcon>("nIcon").Visible));
                 Rectangle screen = h.Ui(() => Screen.GetWorkingArea(h.Form));
                 Assert.Equal(new Point(screen.Right - h.Form.Width, screen.Bottom - h.Form.Height), h.Ui(() => h.Form.Location));

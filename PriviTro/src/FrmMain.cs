@@ -29,9 +29,9 @@ namespace PriviTro {
         private string locationId = "";
         private bool closing = false;
         private TcpComm.Client client;
-        private Tools.MouseHandler lmb;
-        private frmNotification fm;
-        private LoginNotifyer ln;
+        private Tools.MouseHandler mouseHandler;
+        private frmNotification notification;
+        private LoginNotifyer loginNotifyer;
         private string sessionId = "";
         private string partnerId = "";
         private string username = "";
@@ -117,7 +117,7 @@ namespace PriviTro {
             bool getAddressesResult;
             string addressesText = "";
             string hostName = Dns.GetHostName();
-            string version = Client.GetVersion();
+            string tcpCommVersion = Client.GetVersion();
             PortTunnel ptun = null;
             getAddressesResult = Utilities.GetLocalIpAddress(ref locIps, ref errMsg);
             if (!getAddressesResult) {
@@ -134,12 +134,11 @@ namespace PriviTro {
             cfg.id = locationId;
             cfg.ipAddresses = addressesText;
             cfg.hostName = hostName;
-            cfg.version = this.version+"-"+version;
+            cfg.version = version+"-"+tcpCommVersion;
             // Load the tunnels
             ICollection<string> ex = new List<string>();
             client.GetPortTunnelNames(ref ex, ref errMsg);
             foreach (Tunnel t in portTunnels.Values) {
-                ptun = null;
                 ptun = GetRawTunnel(t);
                 if (ptun != null)
                     t.SetState(ptun.IsRunning(), true, ptun.IsListening());
@@ -239,7 +238,7 @@ namespace PriviTro {
                         try {
                             client.SendArray(reqhandler.CreateReply(req, GetConnectorConfig(), true), streamId, ref errMsg);
                         } catch (Exception ex) {
-                            client.SendArray(reqhandler.CreateReply(req, ex.Message.ToString(), true), streamId, ref errMsg);
+                            client.SendArray(reqhandler.CreateReply(req, ex.Message, true), streamId, ref errMsg);
                         }
                     } else if (req.tag == "UnlicenseTunnel:") {
                     } else if (req.tag == "LicenseTunnel:") {
@@ -250,28 +249,28 @@ namespace PriviTro {
                     }
                     else if (req.tag == "beginremotecontrol") {
                         UI(new Action(delegate {
-                            if (ln == null) {
-                                ln = new LoginNotifyer(tbSupportEngineerName.Text);
-                                ln.Show();
+                            if (loginNotifyer == null) {
+                                loginNotifyer = new LoginNotifyer(tbSupportEngineerName.Text);
+                                loginNotifyer.Show();
                             } else {
-                                ln.EngineerName = tbSupportEngineerName.Text;
-                                ln.Visible = true;
+                                loginNotifyer.EngineerName = tbSupportEngineerName.Text;
+                                loginNotifyer.Visible = true;
                             }
                         }));
                     } else if (req.tag == "endremotecontrol") {
                     } else if (req.tag == "shutdown") {
                         ThreadPool.QueueUserWorkItem(new WaitCallback(delegate (object o) {
                             UI(new Action(delegate {
-                                if (ln == null) {
-                                    ln = new LoginNotifyer(tbSupportEngineerName.Text);
-                                    ln.Show();
+                                if (loginNotifyer == null) {
+                                    loginNotifyer = new LoginNotifyer(tbSupportEngineerName.Text);
+                                    loginNotifyer.Show();
                                 } else {
-                                    ln.EngineerName = tbSupportEngineerName.Text;
-                                    ln.Visible = true;
+                                    loginNotifyer.EngineerName = tbSupportEngineerName.Text;
+                                    loginNotifyer.Visible = true;
                                 }
-                                ln.Opacity = 1;
-                                ln.SetToCenterScreen();
-                                ln.Message = tbSupportEngineerName.Text + " has logged off, support session shutting down.";
+                                loginNotifyer.Opacity = 1;
+                                loginNotifyer.SetToCenterScreen();
+                                loginNotifyer.Message = tbSupportEngineerName.Text + " has logged off, support session shutting down.";
                             }));
                             RequestHandler.Request r = (RequestHandler.Request)o;
                             client.SendArray(reqhandler.CreateReply(r, "ok", true), streamId, ref errMsg);
@@ -305,8 +304,8 @@ namespace PriviTro {
                                 tbSupportEngineerName.Text = name;
                                 tslStatus.Text = name + " has connected.";
                                 partnerId = streamId;
-                                if (fm != null)
-                                    fm.Opacity = 0.8;
+                                if (notification != null)
+                                    notification.Opacity = 0.8;
                                 ShowNotification(name + " connected.", 4);
                             }));
                         }), req);
@@ -367,7 +366,7 @@ namespace PriviTro {
         private async void Form1_Load(object sender, EventArgs e) {
             ShowNotification("Harbor Alarm & Safety Support: Started", 4);
             await Task.Delay(300);
-            lmb = new MouseHandler(this);
+            mouseHandler = new MouseHandler(this);
             wanip = GetWanIP();
             if (wanip.Trim().Equals("")) {
                 MessageBox.Show("This PC is not connected to the internet. Please connect to the internet and start the support utility again.", "Harbor Alarm and Safety Support Utility", 
@@ -398,10 +397,10 @@ namespace PriviTro {
 
         private void ShowNotification(string message, int seconds = 4) {
             UI(() => {
-                if (fm == null) {
-                    fm = new frmNotification(message); fm.Show(); fm.seconds = seconds; fm.BringToFront(); 
+                if (notification == null) {
+                    notification = new frmNotification(message); notification.Show(); notification.seconds = seconds; notification.BringToFront(); 
                 } else {
-                    fm.seconds = seconds; fm.Message = message; fm.BringToFront();
+                    notification.seconds = seconds; notification.Message = message; notification.BringToFront();
                 }
             });
         }
@@ -410,7 +409,7 @@ namespace PriviTro {
 
         private void panel1_MouseDown(object sender, MouseEventArgs e) {
             if (e.Button == MouseButtons.Left) {
-                lmb.StartDragging();
+                mouseHandler.StartDragging();
             }
         }
 
@@ -418,7 +417,7 @@ namespace PriviTro {
 
         private void panel1_MouseUp(object sender, MouseEventArgs e) {
             if (e.Button == MouseButtons.Left) {
-                lmb.StopDragging();
+                mouseHandler.StopDragging();
             }
         }
 
@@ -440,7 +439,7 @@ namespace PriviTro {
 
             string errMsg = "";
             Random rand = new Random();
-            int usernumber = (100);
+            int usernumber = 100;
             tsbOk.Enabled = false;
             username = usernumber.ToString();
             sessionId = "DALTEREL Support.Onsite Tech: " + username + " at " + wanip;
@@ -503,7 +502,7 @@ namespace PriviTro {
                 client?.Close(false, true);
                 Visible = false;
                 nIcon.Visible = false;
-                fm?.ShutDown();
+                notification?.ShutDown();
 
                 WinService.KillProcess("quasadex-uvnc", true);
                 WinService.RemoveService("quasadex-support");
@@ -522,7 +521,7 @@ namespace PriviTro {
 
         private void label1_MouseDown(object sender, MouseEventArgs e) {
             if (e.Button == MouseButtons.Left) {
-                lmb.StartDragging();
+                mouseHandler.StartDragging();
             }
         }
 
@@ -530,7 +529,7 @@ namespace PriviTro {
 
         private void label1_MouseUp(object sender, MouseEventArgs e) {
             if (e.Button == MouseButtons.Left) {
-                lmb.StopDragging();
+                mouseHandler.StopDragging();
             }
         }
 

@@ -43,13 +43,10 @@ namespace Tools
     }
     public byte[] CreateReply(Request req, object reply, bool conversationComplete = false)
     {
-      byte[] ret = null;
       // convert
       req.Reply(reply, conversationComplete);
       // serialize
-      ret = Serialize(req);
-
-      return ret;
+      return Serialize(req);
     }
     public static bool IsRequest(object o, out Request r)
     {
@@ -397,7 +394,7 @@ namespace Tools
       public void Update(Request r)
       {
         object thisReply = reply = r.reply;
-        bool isComplete = r.GetState() == Request.State.Complete ? true : false;
+        bool isComplete = r.GetState() == Request.State.Complete;
         if (conversationCallback != null) tsk(() => ((Action<object, bool>)conversationCallback)(thisReply, isComplete));
       }
     }
