@@ -912,24 +912,8 @@ namespace TcpComm
                 return true;
 
 
-            string rawAddress = "";
-
             // Get the inbound IpAddress object        
-            rawAddress = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
-
-            IPAddress remoteIp;
-
-            try
-            {
-                remoteIp = IPAddress.Parse(rawAddress);
-            }
-            catch (Exception)
-            {
-                if (this.enableLogging)
-                    log.Error("Could not convert " + rawAddress + " into an IPAddress object. Connection Refused.");
-
-                return false;
-            }
+            IPAddress remoteIp = ((IPEndPoint)client.Client.RemoteEndPoint).Address;
 
             List<IPAddress> whiteListCopy;
 
@@ -954,7 +938,7 @@ namespace TcpComm
             }
 
             if (this.enableLogging)
-                log.Error("Connection from " + rawAddress + " refused (IP not whitelisted).");
+                log.Error("Connection from " + remoteIp + " refused (IP not whitelisted).");
 
             // if we didn't find the ip address, the connection is refused.
             return false;
